@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Controls;
+using Lleap.Ui.Base.Bases.UserControls;
+
+namespace CtgGUI.Ctg
+{
+    /// <summary>
+    /// Interaction logic for CtgEditPreset_View.xaml
+    /// </summary>
+    public partial class CtgEditPreset_View : LleapBaseSpecialIotUserControl
+    {
+        public CtgEditPreset_View()
+        {
+            InitializeComponent();
+        }
+    }
+}
