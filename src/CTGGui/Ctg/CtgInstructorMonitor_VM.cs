@@ -9,7 +9,6 @@ using NetClientLib;
 using NetDataLib;
 using NetParamLibCS;
 using CtgStreaming;
-using ScenarioFile;
 using System.ComponentModel;
 using SapsCommonResources;
 using System.Windows.Threading;

@@ -11,8 +11,6 @@ using System.ComponentModel;
 
 
 using Zalrevel.ScenarioFileLib;
-using Zalrevel.ResponseLib.CTGStreaming;
-using Zalrevel.ResponseLib.Common;
 using CtgGUI.Framework;
 
 namespace CtgGUI.Ctg

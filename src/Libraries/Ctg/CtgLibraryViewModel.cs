@@ -10,7 +10,7 @@ using System.Windows;
 using System.Windows.Input;
 using CtgGUI.Ctg;
 using Zalrevel.ScenarioFileLib;
-using Zalrevel.ScenarioFileLib.Enumerations;
+using static Zalrevel.ScenarioFileLib.Enumerations;
 using LiquidTechnologies.Runtime;
 using NetClientLib;
 using NetParamLibCS;
@@ -657,7 +657,7 @@ namespace CtgGUI
         {
             if (ApplyDirectly || isUpdatingCombined || isUpdatingPattern) return;
 
-            SetCurrentVariables(_customFHR, FhrParams, CtgPatternEnum.ctgpatternFhr);
+            SetCurrentVariables(_customFHR, FhrParams, CtgPatternEnum.FHR);
 
             if (!FhrPresets.Contains(_customFHR))
             {
@@ -898,7 +898,7 @@ namespace CtgGUI
         {
             if (ApplyDirectly || isUpdatingPattern || isUpdatingCombined) return;
 
-            SetCurrentVariables(_customBV, BvParams, CtgPatternEnum.ctgpatternBv);
+            SetCurrentVariables(_customBV, BvParams, CtgPatternEnum.FHR_BV);
 
             if (!BvPresets.Contains(_customBV))
             {
@@ -1809,7 +1809,7 @@ namespace CtgGUI
         {
             if (ApplyDirectly || isUpdatingPattern || isUpdatingCombined) return;
 
-            SetCurrentVariables(_customUA, UaParams, CtgPatternEnum.ctgpatternUa);
+            SetCurrentVariables(_customUA, UaParams, CtgPatternEnum.FHR_UA);
 
             if (!UaPresets.Contains(_customUA))
             {
@@ -1962,13 +1962,13 @@ namespace CtgGUI
             {
                 switch (patternType)
                 {
-                    case CtgPatternEnum.ctgpatternFhr:
+                    case CtgPatternEnum.FHR:
                         current = SelectedFhrPreset;
                         break;
-                    case CtgPatternEnum.ctgpatternBv:
+                    case CtgPatternEnum.FHR_BV:
                         current = SelectedBvPreset;
                         break;
-                    case CtgPatternEnum.ctgpatternUa:
+                    case CtgPatternEnum.FHR_UA:
                         current = SelectedUaPreset;
                         break;
                     default:

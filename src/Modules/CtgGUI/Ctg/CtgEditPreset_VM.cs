@@ -226,7 +226,7 @@ namespace CtgGUI.Ctg
         {
             IDialog dlg;
             SimpleQuery_VM querydlg = new SimpleQuery_VM();
-            if (Pattern.SelectedPatternType != CtgPresetSource.Local)
+            if (Pattern.SelectedPatternType != PatternType.Preset)
             {
                 querydlg.Title = Translator.gettextTranslate("DialogTitle_SavePatternAs", false);
                 querydlg.Question = Translator.gettextTranslate("EFMEdit_SavePatternAs", false);

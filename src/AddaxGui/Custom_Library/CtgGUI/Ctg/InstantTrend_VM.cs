@@ -6,9 +6,8 @@ using Lleap.Ui.Base.Bases;
 using Lleap.Ui.Base.Tools;
 using NetParamLibCS;
 using NetClientLib;
-using ManikinCapabilitiesHelperCsNet;
 using Zalrevel.ManikinCapabilitiesHelper;
-using Zalrevel.ScenarioFileLib.Enumerations;
+using static Zalrevel.ScenarioFileLib.Enumerations;
 using Zalrevel.ManikinCapabilitiesLib.Enumerations;
 
 namespace CtgGUI.Ctg

@@ -73,7 +73,7 @@ namespace CtgGUI.Ctg
 
 
 
-            mActiveProfileDoc = pm.createServerMirrorParameter(UnifiedTools_CS.Common.Get().GetApplicationParameterListName("CL"), "SAPS_activeProfileId", NetParamLibCS.ParameterType.PT_STRING) as NetParamLibCS.ParameterDocValue<string>;
+            mActiveProfileDoc = pm.createServerMirrorParameter(Common.Get().GetApplicationParameterListName("CL"), "SAPS_activeProfileId", NetParamLibCS.ParameterType.PT_STRING) as NetParamLibCS.ParameterDocValue<string>;
 
 
 

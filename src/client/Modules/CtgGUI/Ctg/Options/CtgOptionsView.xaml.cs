@@ -183,7 +183,7 @@ namespace CtgGUI
             var scrollView = o as ScrollViewer;
             if (scrollView != null)
             {
-                EventViews.DragBehavior.ScrollUp(scrollView, scrollView.ViewportHeight * 10);
+                SimulationSetupAssistant.Behaviours.AutoScrollManager.AddAutoScroll(scrollView, new Point(0, -scrollView.ViewportHeight * 10), 0.2);
             }
         }
     }
@@ -218,7 +218,7 @@ namespace CtgGUI
             var scrollView = o as ScrollViewer;
             if (scrollView != null)
             {
-                EventViews.DragBehavior.ScrollDown(scrollView, scrollView.ViewportHeight * 10);
+                SimulationSetupAssistant.Behaviours.AutoScrollManager.AddAutoScroll(scrollView, new Point(0, scrollView.ViewportHeight * 10), 0.2);
             }
         }
     }
@@ -247,7 +247,7 @@ namespace CtgGUI
             var scrollView = o as ScrollViewer;
             if (scrollView != null)
             {
-                EventViews.DragBehavior.ScrollLeft(scrollView, scrollView.ViewportWidth * 10);
+                SimulationSetupAssistant.Behaviours.AutoScrollManager.AddAutoScroll(scrollView, new Point(-scrollView.ViewportWidth * 10, 0), 0.2);
             }
         }
     }
@@ -282,7 +282,7 @@ namespace CtgGUI
             var scrollView = o as ScrollViewer;
             if (scrollView != null)
             {
-                EventViews.DragBehavior.ScrollRight(scrollView, scrollView.ViewportWidth * 10);
+                SimulationSetupAssistant.Behaviours.AutoScrollManager.AddAutoScroll(scrollView, new Point(scrollView.ViewportWidth * 10, 0), 0.2);
             }
         }
     }

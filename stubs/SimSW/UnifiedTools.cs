@@ -1,0 +1,50 @@
+// Stand-in for the suite's file location library (UnifiedTools), which can't be had.
+// Paths are real folders under the given base path; its Windows separators are mapped to the platform's.
+using System;
+using System.IO;
+
+namespace UnifiedTools
+{
+    public enum FileLocationEnum
+    {
+        CTGData
+    }
+
+    public class FileLocationManager
+    {
+        private readonly string basePath;
+
+        public FileLocationManager(bool commonLocations, string basePath, string locale)
+        {
+            this.basePath = basePath.Replace('\\', Path.DirectorySeparatorChar);
+            Locale = locale;
+        }
+
+        public string Locale { get; private set; }
+        public int AgeThresholdGeriatric { get; private set; }
+        public int AgeThresholdAdult { get; private set; }
+        public int AgeThresholdChild { get; private set; }
+
+        public void SetAgeThresholds(int geriatric, int adult, int child)
+        {
+            AgeThresholdGeriatric = geriatric;
+            AgeThresholdAdult = adult;
+            AgeThresholdChild = child;
+        }
+
+        public string GetPath(FileLocationEnum location, bool create)
+        {
+            var path = Path.Combine(basePath, location == FileLocationEnum.CTGData ? "CTG" : location.ToString());
+            if (create)
+            {
+                Directory.CreateDirectory(path);
+            }
+            return path;
+        }
+
+        public static string TranslatePresentationEnumWithInvariantCulture(string enumName, string value)
+        {
+            return value;
+        }
+    }
+}
