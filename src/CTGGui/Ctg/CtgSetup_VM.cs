@@ -608,7 +608,7 @@ namespace CtgGUI.Ctg
 			{
                 var values = Live.GetValues();
                 var patterns = SelectedSetup.GetPreviewPatterns();
-                var _time = (int)(SelectedSetup.GetPreviewLength() * 1 * 1000);
+                var _time = SelectedSetup.GetPreviewLength();
 				Preview.ApplyPreviewPatterns(patterns, values, _time);
                 Preview.CtgDisplay.Offset = 0;
                 Preview.CtgDisplay.ShowSteps = false;
