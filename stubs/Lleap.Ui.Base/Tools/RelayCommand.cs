@@ -19,7 +19,22 @@ namespace Lleap.Ui.Base.Tools
             this.canExecute = canExecute;
         }
 
-        public event EventHandler CanExecuteChanged;
+        private EventHandler canExecuteChanged;
+
+        // Views re-ask CanExecute when WPF suggests it (after input) and when RaiseCanExecuteChanged is called.
+        public event EventHandler CanExecuteChanged
+        {
+            add
+            {
+                canExecuteChanged += value;
+                CommandManager.RequerySuggested += value;
+            }
+            remove
+            {
+                canExecuteChanged -= value;
+                CommandManager.RequerySuggested -= value;
+            }
+        }
 
         public bool CanExecute(object parameter)
         {
@@ -33,7 +48,7 @@ namespace Lleap.Ui.Base.Tools
 
         public void RaiseCanExecuteChanged()
         {
-            var handler = CanExecuteChanged;
+            var handler = canExecuteChanged;
             if (handler != null)
             {
                 handler(this, EventArgs.Empty);
