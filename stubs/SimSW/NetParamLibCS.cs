@@ -1,9 +1,11 @@
 // Stand-in for the simulator maker's parameter document library (NetParamLibCS), which can't be had.
-// A parameter doc holds one server parameter's value and calls its listeners, synchronously on the
-// thread that set the value, when that value changes.
+// A parameter doc holds one server parameter's value and calls its listeners when that value changes:
+// on the thread that added the listener where that thread has a synchronization context (a UI thread, where
+// the client library delivers changes), else synchronously on the thread that set the value.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Threading;
 
 namespace NetParamLibCS
 {
@@ -46,8 +48,15 @@ namespace NetParamLibCS
     // The listener list shared by the doc classes; listeners are called outside the lock, in the order added.
     internal sealed class ListenerList
     {
+        private sealed class Listener
+        {
+            public PropertyChangedEventHandler Handler;
+            public SynchronizationContext Context;
+            public int ThreadId;
+        }
+
         private readonly object sync = new object();
-        private readonly List<PropertyChangedEventHandler> listeners = new List<PropertyChangedEventHandler>();
+        private readonly List<Listener> listeners = new List<Listener>();
 
         public void Add(PropertyChangedEventHandler listener)
         {
@@ -57,20 +66,28 @@ namespace NetParamLibCS
             }
             lock (sync)
             {
-                listeners.Add(listener);
+                listeners.Add(new Listener { Handler = listener, Context = SynchronizationContext.Current, ThreadId = Environment.CurrentManagedThreadId });
             }
         }
 
         public void Call(object sender, PropertyChangedEventArgs args)
         {
-            PropertyChangedEventHandler[] snapshot;
+            Listener[] snapshot;
             lock (sync)
             {
                 snapshot = listeners.ToArray();
             }
-            foreach (PropertyChangedEventHandler listener in snapshot)
+            foreach (Listener listener in snapshot)
             {
-                listener(sender, args);
+                if (listener.Context != null && listener.ThreadId != Environment.CurrentManagedThreadId)
+                {
+                    PropertyChangedEventHandler handler = listener.Handler;
+                    listener.Context.Post(delegate { handler(sender, args); }, null);
+                }
+                else
+                {
+                    listener.Handler(sender, args);
+                }
             }
         }
     }

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CtgHost
+{
+    public partial class App : Application
+    {
+    }
+}
