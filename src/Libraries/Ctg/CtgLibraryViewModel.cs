@@ -773,7 +773,7 @@ namespace CtgGUI
                     if (param != null)
                     {
                         foundSelection = true;
-                        (item as CtgDouble_VM).IsSelected = !((double)0 == double.Parse(param.PrimitiveValue));
+                        (item as CtgDouble_VM).IsSelected = !((double)0 == double.Parse(param.PrimitiveValue, CultureInfo.InvariantCulture));
                     }
                 }
             }
@@ -823,10 +823,10 @@ namespace CtgGUI
                 (docs["Zalrevel.Response.CTG.UA.ContractionHeight"].Item3 as CtgDouble_VM).IsSelected = uaSel;
 
 
-                (UaParams[0] as CtgDouble_VM).Value = double.Parse(uaOffset.PrimitiveValue);
+                (UaParams[0] as CtgDouble_VM).Value = double.Parse(uaOffset.PrimitiveValue, CultureInfo.InvariantCulture);
                 (UaParams[1] as CtgInt_VM).Value = int.Parse(uaInterval.PrimitiveValue);
                 (UaParams[2] as CtgInt_VM).Value = int.Parse(uaDuration.PrimitiveValue);
-                (UaParams[3] as CtgDouble_VM).Value = double.Parse(uaHeight.PrimitiveValue);
+                (UaParams[3] as CtgDouble_VM).Value = double.Parse(uaHeight.PrimitiveValue, CultureInfo.InvariantCulture);
 
                 // Determine selection by domain parameters
                 bool foundSelection = false;
@@ -986,7 +986,7 @@ namespace CtgGUI
                     if (param != null)
                     {
                         foundSelection = true;
-                        (item as CtgDouble_VM).Value = double.Parse(param.PrimitiveValue);
+                        (item as CtgDouble_VM).Value = double.Parse(param.PrimitiveValue, CultureInfo.InvariantCulture);
                     }
                 }
             }

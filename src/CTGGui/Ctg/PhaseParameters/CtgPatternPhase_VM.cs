@@ -348,8 +348,8 @@ namespace CtgGUI.Ctg
 			{ return _Delivery; }
 		}
 
-		public bool NoDelivery { get; set; }
-		public int DeliverInXContractions { get; set; }
+		public bool NoDelivery { get; set; } = true;
+		public int DeliverInXContractions { get; set; } = 5;
 		public bool ContinuousPushing { get; set; }
 
 		bool _isSelected;

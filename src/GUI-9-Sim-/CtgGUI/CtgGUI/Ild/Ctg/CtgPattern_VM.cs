@@ -186,9 +186,11 @@ namespace CtgGUI.Ctg
 
 
 
+            var patternType = SelectedPatternType;
+
             Phases.Add(phase);
 
-            SelectedPatternType = SelectedPatternType;
+            SelectedPatternType = patternType;
 
             RefreshSequentialCommands();
 
