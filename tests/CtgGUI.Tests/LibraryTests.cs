@@ -25,6 +25,8 @@ namespace CtgGUI.Tests
         [ModuleInitializer]
         internal static void WriteLocalPresets()
         {
+            string made = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Zalrevel Medical");
+            made = Directory.Exists(made) ? null : made;
             Directory.CreateDirectory(Path.GetDirectoryName(LocalFile));
             if (File.Exists(LocalFile))
             {
@@ -39,6 +41,10 @@ namespace CtgGUI.Tests
                 if (File.Exists(LocalFile + ".saved"))
                 {
                     File.Move(LocalFile + ".saved", LocalFile);
+                }
+                if (made != null)
+                {
+                    Directory.Delete(made, true);
                 }
             };
         }
