@@ -2,7 +2,6 @@
 // Texts go through gettext (the NGettext package): catalogs "ctg" under <app folder>/locale/<culture>/LC_MESSAGES.
 // A key with no translation comes back as itself.
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -41,7 +40,6 @@ namespace SapsCommonResources
     public class SessionResources
     {
         private static SessionResources instance;
-        private readonly Dictionary<string, string> texts = new Dictionary<string, string>();
 
         public static SessionResources Get()
         {
@@ -54,10 +52,6 @@ namespace SapsCommonResources
 
         public bool Translate(string key, string context, out string result)
         {
-            if (texts.TryGetValue(key, out result))
-            {
-                return true;
-            }
             result = Translator.gettextTranslate(key, false);
             return result != key;
         }

@@ -13,23 +13,16 @@ namespace UnifiedTools
     public class FileLocationManager
     {
         private readonly string basePath;
+        private int[] ageThresholds;
 
         public FileLocationManager(bool commonLocations, string basePath, string locale)
         {
             this.basePath = basePath.Replace('\\', Path.DirectorySeparatorChar);
-            Locale = locale;
         }
-
-        public string Locale { get; private set; }
-        public int AgeThresholdGeriatric { get; private set; }
-        public int AgeThresholdAdult { get; private set; }
-        public int AgeThresholdChild { get; private set; }
 
         public void SetAgeThresholds(int geriatric, int adult, int child)
         {
-            AgeThresholdGeriatric = geriatric;
-            AgeThresholdAdult = adult;
-            AgeThresholdChild = child;
+            ageThresholds = new[] { geriatric, adult, child };
         }
 
         public string GetPath(FileLocationEnum location, bool create)
