@@ -192,14 +192,11 @@ namespace CtgStreaming
         }
     }
 
-    public class CtgPreviewData : ICtgData
+    // The FHR and UA curves of a CTG data source.
+    public abstract class CtgCurves : ICtgData
     {
-        public const int SamplePeriodMs = 250;
-        private const uint Seed = 20240611;
-
-        private readonly CurveBuffer fhr = new CurveBuffer();
-        private readonly CurveBuffer ua = new CurveBuffer();
-        private readonly Dictionary<string, string> setValues = new Dictionary<string, string>();
+        protected readonly CurveBuffer fhr = new CurveBuffer();
+        protected readonly CurveBuffer ua = new CurveBuffer();
 
         public CurveBuffer GetBuffer(string id)
         {
@@ -213,6 +210,14 @@ namespace CtgStreaming
             }
             return null;
         }
+    }
+
+    public class CtgPreviewData : CtgCurves
+    {
+        public const int SamplePeriodMs = 250;
+        private const uint Seed = 20240611;
+
+        private readonly Dictionary<string, string> setValues = new Dictionary<string, string>();
 
         public void SetValue(string id, string value)
         {
@@ -740,11 +745,9 @@ namespace CtgStreaming
         }
     }
 
-    public class CtgReceiver : ICtgData, IDisposable
+    public class CtgReceiver : CtgCurves, IDisposable
     {
         private readonly string serverAddress;
-        private readonly CurveBuffer fhr = new CurveBuffer();
-        private readonly CurveBuffer ua = new CurveBuffer();
         private readonly object setupLock = new object();
         private string multicastIP;
         private int multicastPort;
@@ -777,19 +780,6 @@ namespace CtgStreaming
                 multicastPort = value;
                 Restart();
             }
-        }
-
-        public CurveBuffer GetBuffer(string id)
-        {
-            if (id == "FHR")
-            {
-                return fhr;
-            }
-            if (id == "UA")
-            {
-                return ua;
-            }
-            return null;
         }
 
         public void Reset()

@@ -144,42 +144,22 @@ namespace NetParamLibCS
 
     public class ParameterVariableInteger : ParameterDoc
     {
-        private readonly object sync = new object();
-        private readonly ListenerList listeners = new ListenerList();
-        private int value;
+        private readonly ParameterDocValue<int> doc;
 
         public ParameterVariableInteger(string name, int initialValue) : base(name)
         {
-            value = initialValue;
+            doc = new ParameterDocValue<int>(name, initialValue);
         }
 
         public int paramValue
         {
-            get
-            {
-                lock (sync)
-                {
-                    return value;
-                }
-            }
-            set
-            {
-                bool changed;
-                lock (sync)
-                {
-                    changed = this.value != value;
-                    this.value = value;
-                }
-                if (changed)
-                {
-                    listeners.Call(this, new PropertyChangedEventArgs("paramValue"));
-                }
-            }
+            get { return doc.paramValue; }
+            set { doc.paramValue = value; }
         }
 
         public void AddValueListener(PropertyChangedEventHandler listener)
         {
-            listeners.Add(listener);
+            doc.AddValueListener(delegate (object sender, PropertyChangedEventArgs args) { listener(this, args); });
         }
     }
 
