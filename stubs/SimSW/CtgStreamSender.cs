@@ -424,7 +424,7 @@ namespace NetClientLib
             {
                 return;
             }
-            IPAddress ip = Resolve(address.Trim());
+            IPAddress ip = CtgReceiver.Resolve(address);
             if (ip == null)
             {
                 Log.Info("Cannot resolve the CTG stream address " + address);
@@ -433,8 +433,7 @@ namespace NetClientLib
             try
             {
                 socket = new Socket(ip.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
-                bool multicast = ip.AddressFamily == AddressFamily.InterNetworkV6 ? ip.IsIPv6Multicast : (ip.GetAddressBytes()[0] & 0xF0) == 0xE0;
-                if (multicast)
+                if (CtgReceiver.IsMulticast(ip))
                 {
                     SocketOptionLevel level = ip.AddressFamily == AddressFamily.InterNetworkV6 ? SocketOptionLevel.IPv6 : SocketOptionLevel.IP;
                     socket.SetSocketOption(level, SocketOptionName.MulticastTimeToLive, 1);
@@ -447,29 +446,6 @@ namespace NetClientLib
                 Log.Info("Cannot open the CTG stream socket: " + ex.Message);
                 CloseSocket();
             }
-        }
-
-        private static IPAddress Resolve(string address)
-        {
-            IPAddress ip;
-            if (IPAddress.TryParse(address, out ip))
-            {
-                return ip;
-            }
-            try
-            {
-                foreach (IPAddress a in Dns.GetHostAddresses(address))
-                {
-                    if (a.AddressFamily == AddressFamily.InterNetwork)
-                    {
-                        return a;
-                    }
-                }
-            }
-            catch (Exception)
-            {
-            }
-            return null;
         }
 
         private void CloseSocket()

@@ -56,11 +56,6 @@ namespace CtgStreaming
             }
         }
 
-        public int Count
-        {
-            get { lock (sync) { return samples.Count; } }
-        }
-
         public void ClearData()
         {
             lock (sync)
@@ -123,14 +118,6 @@ namespace CtgStreaming
             lock (sync)
             {
                 return samples.Count == 0 ? 0 : samples.Keys[0];
-            }
-        }
-
-        public int GetBufferEndTime()
-        {
-            lock (sync)
-            {
-                return samples.Count == 0 ? 0 : samples.Keys[samples.Count - 1];
             }
         }
 
@@ -863,7 +850,7 @@ namespace CtgStreaming
             }
         }
 
-        private static IPAddress Resolve(string address)
+        internal static IPAddress Resolve(string address)
         {
             IPAddress ip;
             if (IPAddress.TryParse(address.Trim(), out ip))
@@ -888,7 +875,7 @@ namespace CtgStreaming
             }
         }
 
-        private static bool IsMulticast(IPAddress ip)
+        internal static bool IsMulticast(IPAddress ip)
         {
             if (ip.AddressFamily == AddressFamily.InterNetworkV6)
             {
