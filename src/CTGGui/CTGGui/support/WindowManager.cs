@@ -44,15 +44,14 @@ namespace CtgGUI
             var view = (FrameworkElement)Activator.CreateInstance(viewType);
             view.DataContext = viewModel;
 
-            var window = new Window { Content = view, DataContext = viewModel };
-            window.SetBinding(Window.TitleProperty, new Binding("Title"));
-            return window;
+            return new Window { Content = view, DataContext = viewModel };
         }
 
         public static IDialog CreateOldStyleDialog(object viewModel, bool hasOwner = true, bool resizable = false,
             double? width = null, double? height = null, bool sizeToContent = false)
         {
             var window = CreateWindow(viewModel);
+            window.SetBinding(Window.TitleProperty, new Binding("Title"));
             if (hasOwner && Application.Current != null && Application.Current.MainWindow != window)
             {
                 window.Owner = Application.Current.MainWindow;
@@ -69,7 +68,6 @@ namespace CtgGUI
             WindowStyle style, WindowState state, WindowStartupLocation location, ResizeMode resizeMode = ResizeMode.CanResize, bool sizeToContent = false)
         {
             var window = CreateWindow(viewModel);
-            BindingOperations.ClearBinding(window, Window.TitleProperty);
             window.Title = title;
             window.Left = left;
             window.Top = top;
