@@ -69,6 +69,20 @@ namespace CtgGUI.Tests
         }
 
         [Fact]
+        public void APresetPhaseSetToDeliverWritesItAndReadsItBack()
+        {
+            var pattern = Pattern("P", Phase(60, "FhrAcc", "UaInterval"));
+            var phase = pattern.Phases[0];
+            phase.NoDelivery = false;
+            phase.DeliverInXContractions = 3;
+            phase.ContinuousPushing = true;
+
+            Assert.Contains("<Param Id=\"IsDelivering\" Value=\"True\" />", pattern.XML);
+            var read = new CtgPattern_VM { XML = pattern.XML }.Phases[0];
+            Assert.Equal((false, 3, true), (read.NoDelivery, read.DeliverInXContractions, read.ContinuousPushing));
+        }
+
+        [Fact]
         public void CopiedAndAddedPhasesTakeTheNextIndex()
         {
             var pattern = Pattern("P", Phase(60, "FhrLateDecel"), Phase(40, "FhrAcc"));

@@ -73,15 +73,13 @@ namespace CtgGUI.Tests
             Assert.Equal(selected, Param(phase.FHR, "FhrCustomDecel").IsSelected);
         }
 
-        [Theory]
-        [InlineData("True", "3")]
-        [InlineData("False", null)]
-        public void DeliveryIsWrittenOnlyWhileDelivering(string delivering, string contractions)
+        [Fact]
+        public void DeliveryIsWrittenOnlyWhileDelivering()
         {
-            var phase = Read(0, 0, "IsDelivering", delivering, "DeliverInXContractions", "3", "FhrAcc", "0.5");
+            var phase = Read(0, 0, "IsDelivering", "False", "DeliverInXContractions", "3", "FhrAcc", "0.5");
 
             Assert.True(phase.Delivery.IsIncludedInPattern);
-            Assert.Equal(contractions, Value(phase.Obj, "DeliverInXContractions"));
+            Assert.Null(Value(phase.Obj, "DeliverInXContractions"));
         }
 
         [Fact]

@@ -82,6 +82,19 @@ namespace CtgGUI
         }
     }
 
+    public class InverseBooleanConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            return !(bool)value;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            return !(bool)value;
+        }
+    }
+
     public class TextBkgConverter : IMultiValueConverter
     {
         private static SolidColorBrush LightRedColor = (SolidColorBrush)new BrushConverter().ConvertFrom("#FDDEE2");

@@ -41,12 +41,18 @@ namespace CtgGUI.Ctg
 			
 			InitParameters();
 			IsFixedDuration = true;
+
+			DeliverInXContractions = 5;
+			NoDelivery = true;
 		}
 
 		public CtgPatternPhase_VM()
 		{
 			InitParameters();			
 			IsFixedDuration = true;
+
+			DeliverInXContractions = 5;
+			NoDelivery = true;
 		}
 
 		public CtgPatternPhase_VM(CtgPhase phase)
@@ -348,8 +354,8 @@ namespace CtgGUI.Ctg
 			{ return _Delivery; }
 		}
 
-		public bool NoDelivery { get; set; } = true;
-		public int DeliverInXContractions { get; set; } = 5;
+		public bool NoDelivery { get; set; }
+		public int DeliverInXContractions { get; set; }
 		public bool ContinuousPushing { get; set; }
 
 		bool _isSelected;

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Lleap.Ui.Base.Bases.UserControls;
 
 namespace CtgGUI.Ctg
@@ -12,6 +13,11 @@ namespace CtgGUI.Ctg
         public CtgEditPreset_View()
         {
             InitializeComponent();
+        }
+
+        private void Phase_PreviewGotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
+        {
+            ((ListBoxItem)sender).IsSelected = true;
         }
     }
 }
