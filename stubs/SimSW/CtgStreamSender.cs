@@ -1,6 +1,7 @@
 // Part of the simulator server stand-in: sends the CTG stream that CtgStreaming.CtgReceiver reads.
 // On each tick of the session clock ("centiSeconds") it computes the FHR and UA samples up to now with
-// CtgStreaming.CtgPreviewData from the server's CTG patterns and response parameters, sends them over UDP
+// CtgStreaming.CtgPreviewData from the server's CTG patterns and response parameters (the FHR and UA
+// baselines in every case; a pattern phase's own baseline wins), sends them over UDP
 // to the configured stream address and port only (CtgStreaming.CtgStreamPacket format), and writes the
 // newest FHR to "Zalrevel.Response.CTG.FHR.Rate".
 using System;
@@ -327,13 +328,13 @@ namespace NetClientLib
             List<string> patterns = new List<string>();
             Dictionary<string, string> values = new Dictionary<string, string>();
             string combined = combinedPattern != null ? combinedPattern.paramValue : null;
+            AddValues(baselineDocs, values);
             if (!string.IsNullOrEmpty(combined))
             {
                 patterns.Add(combined);
             }
             else
             {
-                AddValues(baselineDocs, values);
                 AddPatternOrValues(fhrPattern, fhrDocs, patterns, values);
                 AddPatternOrValues(bvPattern, bvDocs, patterns, values);
                 AddPatternOrValues(uaPattern, uaDocs, patterns, values);

@@ -87,7 +87,6 @@ namespace NetClientLib
             Int("Zalrevel.Response.CTG.UA.Duration", 0),
             Int("Zalrevel.Response.Config.CtgHistory_Minutes", 10),
             Int("ManikinTypeAsInt", 1),
-            Int("Zalrevel.Response.CTG.FHR.History", 140),
 
             // The active profile's ("default") fetal monitor alarm levels.
             Int("fetalMonitorUpperRedLevel", 180),

@@ -2,6 +2,7 @@
 // which can't be had. It holds the CTG pattern part only, in a plain XML form of its own:
 // <CtgPatterns><Pattern Id=".." Type=".."><Description>..</Description><Param Id=".." Value=".."/>
 // <Phase MinDuration=".." MaxDuration=".."><Param Id=".." Value=".."/></Phase></Pattern></CtgPatterns>
+// RESPONSET_CtgFhrHistory, the response the FHR trend dialog changes, is the server's FHR baseline.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,7 +31,7 @@ namespace Zalrevel.ScenarioFileLib
             switch (value)
             {
                 case AllResponsesEnum.RESPONSET_CtgFhrHistory:
-                    return "Zalrevel.Response.CTG.FHR.History";
+                    return "Zalrevel.Response.CTG.FHR.Baseline";
                 default:
                     return value.ToString();
             }

@@ -9,11 +9,11 @@ using static Zalrevel.ScenarioFileLib.Enumerations;
 
 namespace CtgGUI.Tests
 {
-    // The FHR trend dialog (InstantTrend_VM) on the server's FHR history doc, 140 while a test runs.
+    // The FHR trend dialog (InstantTrend_VM) on the server's FHR baseline doc, 140 while a test runs.
     public class InstantTrendTests : IDisposable
     {
         readonly ParameterDocValue<int> doc = (ParameterDocValue<int>)ParameterMaker.sGet()
-            .createServerMirrorParameter("CL", "Zalrevel.Response.CTG.FHR.History", ParameterType.kNumeric);
+            .createServerMirrorParameter("CL", "Zalrevel.Response.CTG.FHR.Baseline", ParameterType.kNumeric);
         readonly int saved;
 
         public InstantTrendTests()
