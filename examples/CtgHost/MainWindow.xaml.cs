@@ -20,7 +20,6 @@ namespace CtgHost
         private readonly DispatcherTimer clock = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
         private readonly ParameterVariableInteger centiSeconds = (ParameterVariableInteger)Doc("centiSeconds");
         private readonly CtgPatientMonitor_VM patientMonitor = new CtgPatientMonitor_VM();
-        private readonly Dictionary<string, string> patientMonitorValues = new Dictionary<string, string>();
 
         public MainWindow()
         {
@@ -39,6 +38,8 @@ namespace CtgHost
             options.SetupParameters();
             options.SynchSounds.Add("Heartbeat");
             options.SynchSounds.Add("Doppler");
+            options.SynchSoundEnabledChangedEvent += sound => SynchSoundChanged(sound, options.IsSynchSoundEnabled);
+            options.SynchSoundSelectionChangedEvent += sound => SynchSoundChanged(sound, options.IsSynchSoundEnabled);
             OptionsPanel.DataContext = options;
 
             PatientMonitor.DataContext = patientMonitor;
@@ -86,9 +87,20 @@ namespace CtgHost
             string value = patientMonitor.GetUnified(unifiedId);
             if (value != "")
             {
-                patientMonitorValues[unifiedId] = value;
                 Trace.WriteLine("Patient monitor: " + unifiedId + " = " + value);
             }
+        }
+
+        // The control panel's synchronised sound; this host has no sound player for it.
+        private void SynchSoundChanged(string sound, bool enabled)
+        {
+            Trace.WriteLine("Synchronised sound: " + sound + (enabled ? " on" : " off"));
+        }
+
+        // The pointer left the window: the patient monitor ends a drag on its chart.
+        private void Window_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
+        {
+            PatientMonitor.MouseLeftWindow();
         }
 
         private void NewSession_Click(object sender, RoutedEventArgs e)
@@ -98,7 +110,8 @@ namespace CtgHost
             patientMonitor.Reset();
         }
 
-        // As the scenario designer does: the setup dialog over the server's patterns, its choice written back to the server.
+        // As the instructor application does: the setup dialog with every setup type and the live baselines,
+        // over the server's patterns, its choice written back to the server.
         private void Setup_Click(object sender, RoutedEventArgs e)
         {
             var config = new CtgEditorConfig
@@ -107,8 +120,7 @@ namespace CtgHost
                 Left = Left,
                 Top = Top,
                 Width = Width,
-                Height = Height,
-                IsSimdesigner = true
+                Height = Height
             };
             string localPresets = Path.Combine(config.GetLocalPatternFolder(), "CtgPresets.xml");
             config.LocalPatterns = File.Exists(localPresets) ? File.ReadAllText(localPresets) : "";
