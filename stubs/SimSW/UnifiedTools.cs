@@ -13,16 +13,15 @@ namespace UnifiedTools
     public class FileLocationManager
     {
         private readonly string basePath;
-        private int[] ageThresholds;
 
         public FileLocationManager(bool commonLocations, string basePath, string locale)
         {
             this.basePath = basePath.Replace('\\', Path.DirectorySeparatorChar);
         }
 
+        // The CTG folder doesn't depend on the patient's age group, so the thresholds are not kept.
         public void SetAgeThresholds(int geriatric, int adult, int child)
         {
-            ageThresholds = new[] { geriatric, adult, child };
         }
 
         public string GetPath(FileLocationEnum location, bool create)
