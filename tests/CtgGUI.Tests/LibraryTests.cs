@@ -136,6 +136,7 @@ namespace CtgGUI.Tests
         [InlineData("Normal labor", "Normal|Normal variability|Normal contractions", true, false)]
         [InlineData("No labor", "Normal|Normal variability|Not in labor", false, false)]
         [InlineData("Deteriorating labor", "Normal|Normal variability|Normal contractions", true, true)]
+        [InlineData("A local mix", "Local FHR|Custom|None", true, false)]
         public void PickingACombinedPresetWritesItAndPicksTheMatchingPresets(string combined, string matching, bool inLabor, bool sequential)
         {
             using var server = new ServerState();

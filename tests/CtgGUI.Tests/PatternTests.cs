@@ -34,6 +34,29 @@ namespace CtgGUI.Tests
             Assert.True(copy.IsSequential);
             Assert.True(copy.IsEqual(pattern));
             Assert.Equal(90, copy.PreviewLength);
+
+            copy.XML = Pattern("One", Phase(30, "LTVGain")).XML;
+            Assert.Equal(new[] { 0 }, copy.Phases.Select(p => p.Index));
+            Assert.Same(copy.Phases[0], copy.SelectedPhase);
+            Assert.True(copy.IsBV && !copy.IsFHR);
+        }
+
+        [Fact]
+        public void APatternThatFailsToLoadSaysWhy()
+        {
+            var said = new System.IO.StringWriter();
+            var console = System.Console.Out;
+            System.Console.SetOut(said);
+            try
+            {
+                new CtgPattern_VM(new Zalrevel.ScenarioFileLib.CtgPatternType { Id = "No phases" }, CtgPresetSource.Local);
+            }
+            finally
+            {
+                System.Console.SetOut(console);
+            }
+
+            Assert.Contains("ArgumentOutOfRangeException", said.ToString());
         }
 
         [Theory]

@@ -217,7 +217,7 @@ namespace CtgGUI
             string key;
             if (!(values[0] is string))
             {
-                key = values[0].ToString();
+                key = values[0]?.ToString();
             }
             else
             {

@@ -80,7 +80,7 @@ namespace CtgGUI.Ctg
                     Segments[0].SegmentDrawOffset = ts;
                     for (int index = 1; index < Segments.Count; index++)
                     {
-                        ts = ts + Segments[index].Points[0].X;
+                        ts = ts + _setup.GetXInv(Segments[index].Points[0].X);
                         Segments[index].SegmentDrawOffset = ts;
                     }
                 }
@@ -156,7 +156,7 @@ namespace CtgGUI.Ctg
                         }
                         else
                         {
-                            newSegment.SegmentDrawOffset = newSegments[newSegments.Count - 1].SegmentDrawOffset + newSegment.Points[0].X;
+                            newSegment.SegmentDrawOffset = _setup.GetXInv(newSegments[newSegments.Count - 1].SegmentDrawOffset + newSegment.Points[0].X);
                         }
                         newSegments.Add(newSegment);
 						newSegment = new CurveSegment(_setup);
@@ -172,7 +172,7 @@ namespace CtgGUI.Ctg
                 }
                 else
                 {
-                    newSegment.SegmentDrawOffset = newSegments[newSegments.Count - 1].SegmentDrawOffset + newSegment.Points[0].X;
+                    newSegment.SegmentDrawOffset = _setup.GetXInv(newSegments[newSegments.Count - 1].SegmentDrawOffset + newSegment.Points[0].X);
                 }
                 newSegments.Add(newSegment);
             }

@@ -823,10 +823,10 @@ namespace CtgGUI
                 (docs["Zalrevel.Response.CTG.UA.ContractionHeight"].Item3 as CtgDouble_VM).IsSelected = uaSel;
 
 
-                (UaParams[0] as CtgDouble_VM).Value = double.Parse(uaOffset.PrimitiveValue, CultureInfo.InvariantCulture);
-                (UaParams[1] as CtgInt_VM).Value = int.Parse(uaInterval.PrimitiveValue);
-                (UaParams[2] as CtgInt_VM).Value = int.Parse(uaDuration.PrimitiveValue);
-                (UaParams[3] as CtgDouble_VM).Value = double.Parse(uaHeight.PrimitiveValue, CultureInfo.InvariantCulture);
+                if (uaOffset != null) (UaParams[0] as CtgDouble_VM).Value = double.Parse(uaOffset.PrimitiveValue, CultureInfo.InvariantCulture);
+                if (uaInterval != null) (UaParams[1] as CtgInt_VM).Value = int.Parse(uaInterval.PrimitiveValue);
+                if (uaDuration != null) (UaParams[2] as CtgInt_VM).Value = int.Parse(uaDuration.PrimitiveValue);
+                if (uaHeight != null) (UaParams[3] as CtgDouble_VM).Value = double.Parse(uaHeight.PrimitiveValue, CultureInfo.InvariantCulture);
 
                 // Determine selection by domain parameters
                 bool foundSelection = false;

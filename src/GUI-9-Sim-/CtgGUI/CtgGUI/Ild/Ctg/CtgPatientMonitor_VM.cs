@@ -570,7 +570,7 @@ namespace CtgGUI.Ctg
 
                 {
 
-                    _probeConnected = true;
+                    ProbeConnected = true;
 
                     NotifyUnifiedChanged("Zalrevel.Control.CTG.ProbeConnected");
 

@@ -2,6 +2,8 @@ using System;
 
 using System.Collections.ObjectModel;
 
+using System.Linq;
+
 using System.Windows.Input;
 
 using Lleap.Ui.Base.Tools;
@@ -96,7 +98,7 @@ namespace CtgGUI.Ctg
 
             }
 
-            catch (Exception) { }
+            catch (Exception ex) { Console.WriteLine(ex.ToString()); }
 
         }
 
@@ -265,6 +267,8 @@ namespace CtgGUI.Ctg
         private void SelectPhase(int index)
 
         {
+
+            if (Phases.Count == 0) return;
 
             if (index >= Phases.Count)
 
@@ -484,7 +488,7 @@ namespace CtgGUI.Ctg
 
 
 
-                foreach (var p in Phases)
+                foreach (var p in Phases.ToList())
 
                 {
 
