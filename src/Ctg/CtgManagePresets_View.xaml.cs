@@ -18,10 +18,10 @@ namespace CtgGUI.Ctg
         {
             InitializeComponent();
 
-            Loaded += UserControl1_Loaded;
+            Loaded += UserControl_Loaded;
         }
 
-        void UserControl1_Loaded(object sender, RoutedEventArgs e)
+        void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             var window = Window.GetWindow(this);
             // manage X close window

@@ -98,8 +98,8 @@ namespace CtgGUI.Ctg
             {
                 var seconds = (i * _setup.XTimeLabelTick)/1000;
                 var ts = new TimeSpan(0, 0, (int)seconds);
-                var time = ts.Ticks < 0 ? "-" : "";
-                label.Text = time + Math.Abs(ts.Hours).ToString("D2") + ":" + Math.Abs(ts.Minutes).ToString("D2");
+                var sign = ts.Ticks < 0 ? "-" : "";
+                label.Text = sign + Math.Abs(ts.Hours).ToString("D2") + ":" + Math.Abs(ts.Minutes).ToString("D2");
                 i += 1;
             }
         }

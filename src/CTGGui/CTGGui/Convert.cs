@@ -213,7 +213,7 @@ namespace CtgGUI
                 return null;
             }
 
-            string global;
+            string translation;
             string key;
             if (!(values[0] is string))
             {
@@ -235,12 +235,12 @@ namespace CtgGUI
 
                     if (values[1] is SessionResources)
                     {
-                        if (!(values[1] as SessionResources).Translate(key, null, out global))
+                        if (!(values[1] as SessionResources).Translate(key, null, out translation))
                         {
                             return key;//Meaning the SessionResources didn't have a match in its dictionary and we therefore return the original key.
                         }
 
-                        return global;
+                        return translation;
                     }
                     //
                     // This is for some special cases where a translation of the param name is wanted.
@@ -252,30 +252,30 @@ namespace CtgGUI
                         string paramName = values[1] as string;
                         string paramKeyValue = paramName + "_" + key.Replace(':', '_');
 
-                        global = Translator.gettextTranslate(paramKeyValue, false);
-                        if (global == paramKeyValue)
+                        translation = Translator.gettextTranslate(paramKeyValue, false);
+                        if (translation == paramKeyValue)
                         {
                             //
                             // The name wasn't found with a trailing value, lets return the translation of only the parameter name.
                             //
-                            global = Translator.gettextTranslate(paramName + key, false);
+                            translation = Translator.gettextTranslate(paramName + key, false);
                         }
 
-                        if (global == paramName + key)
+                        if (translation == paramName + key)
                         {
                             //
                             // the param name wasn't found, lets try with only the value.
                             //
-                            global = Translator.gettextTranslate(key, false);
+                            translation = Translator.gettextTranslate(key, false);
                         }
 
-                        if (global == key)
+                        if (translation == key)
                         {
                             // We want to search in the current session.
-                            SessionResources.Get().TranslateResponseValue(paramName, key, false, ref global);
+                            SessionResources.Get().TranslateResponseValue(paramName, key, false, ref translation);
                         }
 
-                        return global;
+                        return translation;
                     }
 
                     return null;

@@ -92,7 +92,7 @@ namespace CtgGUI.Ctg
 
 		private ObservableCollection<CtgSetupBase_VM> _setupTypes = new ObservableCollection<CtgSetupBase_VM>();
 
-		private string _localPatternFileName;
+		private string _localPatternFolder;
 		private string _localPatterns;
 		private string _simulationPatterns;
 		private string _serverPatterns;
@@ -153,12 +153,12 @@ namespace CtgGUI.Ctg
 
 		public string LocalPatternFolder
 		{
-			private get { return _localPatternFileName; }
+			private get { return _localPatternFolder; }
 			set
 			{
-				if (_localPatternFileName == value)
+				if (_localPatternFolder == value)
 					return;
-				_localPatternFileName = value;
+				_localPatternFolder = value;
 			}
 		}
 
@@ -608,8 +608,8 @@ namespace CtgGUI.Ctg
 			{
                 var values = Live.GetValues();
                 var patterns = SelectedSetup.GetPreviewPatterns();
-                var _time = SelectedSetup.GetPreviewLength();
-				Preview.ApplyPreviewPatterns(patterns, values, _time);
+                var previewLength = SelectedSetup.GetPreviewLength();
+				Preview.ApplyPreviewPatterns(patterns, values, previewLength);
                 Preview.CtgDisplay.Offset = 0;
                 Preview.CtgDisplay.ShowSteps = false;
             }

@@ -111,9 +111,9 @@ namespace CtgGUI.Ctg
 
         private void UpdatePreviewData()
         {
-            var display = Preview.CtgDisplay.CtgData as CtgPreviewData;
-            display.SetValue("UaBaseline", "15");
-            display.SetValue("FhrBaseline", "140");
+            var previewData = Preview.CtgDisplay.CtgData as CtgPreviewData;
+            previewData.SetValue("UaBaseline", "15");
+            previewData.SetValue("FhrBaseline", "140");
 
             var patterns = new List<string>();
             patterns.Add(Pattern.PreviewObj.ToXml());
