@@ -37,7 +37,7 @@ namespace CtgStreaming
     {
         private readonly object sync = new object();
         private readonly SortedList<int, double> samples = new SortedList<int, double>();
-        private int samplePeriodMs = 250;
+        private int samplePeriodMs = CtgPreviewData.SamplePeriodMs;
 
         public int SamplePeriodMs
         {

@@ -824,9 +824,9 @@ namespace CtgGUI
 
 
                 if (uaOffset != null) (UaParams[0] as CtgDouble_VM).Value = double.Parse(uaOffset.PrimitiveValue, CultureInfo.InvariantCulture);
-                if (uaInterval != null) (UaParams[1] as CtgInt_VM).Value = int.Parse(uaInterval.PrimitiveValue);
-                if (uaDuration != null) (UaParams[2] as CtgInt_VM).Value = int.Parse(uaDuration.PrimitiveValue);
-                if (uaHeight != null) (UaParams[3] as CtgDouble_VM).Value = double.Parse(uaHeight.PrimitiveValue, CultureInfo.InvariantCulture);
+                if (uaInterval != null) (UaParams[CtgOptions_VM.INTERVAL_INDEX] as CtgInt_VM).Value = int.Parse(uaInterval.PrimitiveValue);
+                if (uaDuration != null) (UaParams[CtgOptions_VM.DURATION_INDEX] as CtgInt_VM).Value = int.Parse(uaDuration.PrimitiveValue);
+                if (uaHeight != null) (UaParams[CtgOptions_VM.INTENSITY_INDEX] as CtgDouble_VM).Value = double.Parse(uaHeight.PrimitiveValue, CultureInfo.InvariantCulture);
 
                 // Determine selection by domain parameters
                 bool foundSelection = false;

@@ -110,9 +110,9 @@ namespace CtgGUI.Ctg
 
             pv.Add("UaBaseline", ctgLibrary.UaTonus.Value.ToString());
 
-            pv.Add("UaInterval", (ctgLibrary.UaParams[1] as CtgInt_VM).Value.ToString());
-            pv.Add("UaDuration", (ctgLibrary.UaParams[2] as CtgInt_VM).Value.ToString());
-            pv.Add("UaHeight", (ctgLibrary.UaParams[3] as CtgDouble_VM).Value.ToString());
+            pv.Add("UaInterval", (ctgLibrary.UaParams[CtgOptions_VM.INTERVAL_INDEX] as CtgInt_VM).Value.ToString());
+            pv.Add("UaDuration", (ctgLibrary.UaParams[CtgOptions_VM.DURATION_INDEX] as CtgInt_VM).Value.ToString());
+            pv.Add("UaHeight", (ctgLibrary.UaParams[CtgOptions_VM.INTENSITY_INDEX] as CtgDouble_VM).Value.ToString());
 
             CreateHistoryData(minutesOfPreviewHistory, patterns, pv);
         }
