@@ -16,7 +16,7 @@ namespace CtgGUI.Ctg
         public CtgPreviewMonitor_VM()
         {
             data = new CtgPreviewData();
-            CtgDisplay.CtgData = (CtgPreviewData)data;
+            CtgDisplay.CtgData = data;
         }
 
         CtgPreviewData data;

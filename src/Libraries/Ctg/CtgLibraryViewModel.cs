@@ -129,7 +129,7 @@ namespace CtgGUI
         {
             ParameterMaker mk = ParameterMaker.sGet();
             manikinTypeAsInt = (ParameterDocValue<int>)mk.createServerMirrorParameter(ParameterListName, "ManikinTypeAsInt",
-                (ParameterType)ParameterType.INT);
+                ParameterType.INT);
 
         }
 
@@ -141,7 +141,7 @@ namespace CtgGUI
 
             _contractionPhaseDoc = (ParameterDocValue<string>)pd.createServerMirrorParameter(ParameterListName,
                 "Zalrevel.Response.Pregnant.ContractionPhase",
-                (ParameterType)ParameterType.INT);
+                ParameterType.INT);
             if (_contractionPhaseDoc != null)
             {
                 _contractionPhaseDoc.AddValueListener(ContractionPhaseChanged);
@@ -186,7 +186,7 @@ namespace CtgGUI
             ParameterMaker mk = ParameterMaker.sGet();
 
             _combinedStepDoc = (ParameterDocValue<int>)mk.createServerMirrorParameter(ParameterListName, "Zalrevel.Control.CTG.Combined.Step",
-                (ParameterType)ParameterType.INT);
+                ParameterType.INT);
 
             if (_combinedStepDoc != null)
             {
@@ -194,7 +194,7 @@ namespace CtgGUI
             }
 
             _combinedPatternDoc = (ParameterDocValue<string>)mk.createServerMirrorParameter(ParameterListName, "Zalrevel.Control.CTG.Combined.Pattern",
-                (ParameterType)ParameterType.INT);
+                ParameterType.INT);
             if (_combinedPatternDoc != null)
             {
                 _combinedPatternDoc.AddValueListener(CombinedPatternChanged);
@@ -209,7 +209,7 @@ namespace CtgGUI
             ParameterMaker mk = ParameterMaker.sGet();
 
             _fhrStepDoc = (ParameterDocValue<int>)mk.createServerMirrorParameter(ParameterListName, "Zalrevel.Control.CTG.FHR.Step",
-                (ParameterType)ParameterType.INT);
+                ParameterType.INT);
 
             if (_fhrStepDoc != null)
             {
@@ -217,7 +217,7 @@ namespace CtgGUI
             }
 
             _fhrPatternDoc = (ParameterDocValue<string>)mk.createServerMirrorParameter(ParameterListName, "Zalrevel.Control.CTG.FHR.Pattern",
-                (ParameterType)ParameterType.INT);
+                ParameterType.INT);
             if (_fhrPatternDoc != null)
             {
                 _fhrPatternDoc.AddValueListener(FhrPatternChanged);
@@ -231,7 +231,7 @@ namespace CtgGUI
         {
             ParameterMaker mk = ParameterMaker.sGet();
             _bvStepDoc = (ParameterDocValue<int>)mk.createServerMirrorParameter(ParameterListName, "Zalrevel.Control.CTG.BV.Step",
-                (ParameterType)ParameterType.INT);
+                ParameterType.INT);
 
             if (_bvStepDoc != null)
             {
@@ -239,7 +239,7 @@ namespace CtgGUI
             }
 
             _bvPatternDoc = (ParameterDocValue<string>)mk.createServerMirrorParameter(ParameterListName, "Zalrevel.Control.CTG.BV.Pattern",
-                (ParameterType)ParameterType.INT);
+                ParameterType.INT);
             if (_bvPatternDoc != null)
             {
                 _bvPatternDoc.AddValueListener(BvPatternChanged);
@@ -254,7 +254,7 @@ namespace CtgGUI
             ParameterMaker mk = ParameterMaker.sGet();
 
             _uaStepDoc = (ParameterDocValue<int>)mk.createServerMirrorParameter(ParameterListName, "Zalrevel.Control.CTG.UA.Step",
-                (ParameterType)ParameterType.INT);
+                ParameterType.INT);
 
             if (_uaStepDoc != null)
             {
@@ -262,7 +262,7 @@ namespace CtgGUI
             }
 
             _uaPatternDoc = (ParameterDocValue<string>)mk.createServerMirrorParameter(ParameterListName, "Zalrevel.Control.CTG.UA.Pattern",
-                (ParameterType)ParameterType.INT);
+                ParameterType.INT);
             if (_uaPatternDoc != null)
             {
                 _uaPatternDoc.AddValueListener(UaPatternChanged);
@@ -773,7 +773,7 @@ namespace CtgGUI
                     if (param != null)
                     {
                         foundSelection = true;
-                        (item as CtgDouble_VM).IsSelected = !((double)0 == double.Parse(param.PrimitiveValue, CultureInfo.InvariantCulture));
+                        (item as CtgDouble_VM).IsSelected = !(0 == double.Parse(param.PrimitiveValue, CultureInfo.InvariantCulture));
                     }
                 }
             }
@@ -1100,7 +1100,7 @@ namespace CtgGUI
             ParameterMaker mk = ParameterMaker.sGet();
 
             _serverPresetsDoc = (ParameterDocValue<string>)mk.createServerMirrorParameter(ParameterListName, "Zalrevel.Control.CTG.ServerPresets",
-                (ParameterType)ParameterType.INT);
+                ParameterType.INT);
 
             if (_serverPresetsDoc != null)
             {
@@ -1113,7 +1113,7 @@ namespace CtgGUI
             ParameterMaker mk = ParameterMaker.sGet();
 
             _simulationPresetsDoc = (ParameterDocValue<string>)mk.createServerMirrorParameter(ParameterListName, "Zalrevel.Control.CTG.SimulationPresets",
-                (ParameterType)ParameterType.INT);
+                ParameterType.INT);
 
             if (_simulationPresetsDoc != null)
             {

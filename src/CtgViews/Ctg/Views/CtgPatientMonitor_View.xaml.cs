@@ -227,11 +227,11 @@ namespace CtgGUI.Ctg {
       while(startCtrl != null && res != null) {
 
         if (res == toStartBtn) {
-          ((res as Button).DataContext as CtgPatientMonitor_VM).CtgDisplay.SkipToStartCmd.Execute(null);
+          (res.DataContext as CtgPatientMonitor_VM).CtgDisplay.SkipToStartCmd.Execute(null);
           break;
         }
         if (res == toEndBtn) {
-          ((res as Button).DataContext as CtgPatientMonitor_VM).CtgDisplay.SkipToEndCmd.Execute(null);
+          (res.DataContext as CtgPatientMonitor_VM).CtgDisplay.SkipToEndCmd.Execute(null);
           break;
         }
         if (res == volumeBtn) {

@@ -212,7 +212,7 @@ namespace CtgGUI.Ctg
                         {
                             var xml = new Zalrevel.ScenarioFileLib.CtgPatternType();
                             xml.FromXml(pattern);
-                            iNumPhases = (int)xml.PhaseCol.Count;
+                            iNumPhases = xml.PhaseCol.Count;
                         }
                         numPhases = Math.Max(numPhases, iNumPhases);
                     }
@@ -222,7 +222,7 @@ namespace CtgGUI.Ctg
                     }
                 }
 
-                int actualHistorySeconds = (int)(historyMinutes * 60);
+                int actualHistorySeconds = historyMinutes * 60;
                 if (uaInterval > 0 && numPhases == 1)
                 {
                     var historyUaSize = uaInterval * (historyMinutes * 60 / uaInterval);
@@ -235,10 +235,10 @@ namespace CtgGUI.Ctg
 
                 int historyMilliseconds = actualHistorySeconds * 1000;
                 // Get duration from pattern library
-                historyMilliseconds = (int)data.CreateData(patterns, pv, historyMilliseconds, numPhases);
+                historyMilliseconds = data.CreateData(patterns, pv, historyMilliseconds, numPhases);
 
-                fhrBuffer.AddHistoryData(((ICtgData)data).GetBuffer("FHR").Samples);
-                uaBuffer.AddHistoryData(((ICtgData)data).GetBuffer("UA").Samples);
+                fhrBuffer.AddHistoryData(data.GetBuffer("FHR").Samples);
+                uaBuffer.AddHistoryData(data.GetBuffer("UA").Samples);
 
                 for (int ms = -historyMilliseconds; ms <= 0; ms += 1000)
                 {
