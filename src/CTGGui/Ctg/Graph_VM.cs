@@ -516,8 +516,7 @@ namespace CtgGUI.Ctg
         public double DrawOffset
         {
             get {
-                double ret = _setup.GetX(Offset % _setup.XMajorTick);
-                return ret;
+                return _setup.GetX(Offset % _setup.XMajorTick);
             }
         }
 
@@ -525,8 +524,7 @@ namespace CtgGUI.Ctg
 		{
 			get
 			{
-				double ret = _setup.GetX(Offset % 60000);
-				return ret;
+				return _setup.GetX(Offset % 60000);
 			}
 		}
 

@@ -674,9 +674,7 @@ namespace CtgGUI
         {
             get
             {
-                Tuple<string, object, object> tbl = docs["Zalrevel.Response.CTG.FHR.Baseline"];
-
-                return tbl.Item3 as CtgInt_VM;
+                return docs["Zalrevel.Response.CTG.FHR.Baseline"].Item3 as CtgInt_VM;
             }
         }
 
@@ -1463,8 +1461,7 @@ namespace CtgGUI
             CtgPhase p = pattern.PhaseCol[step];
             var param = MapToPresetParameter(id);
 
-            var variable = p.ParamCol.AsEnumerable().ToList();
-            foreach (CtgParam item in variable)
+            foreach (CtgParam item in p.ParamCol.AsEnumerable().ToList())
             {
                 if (item.Id == param && item.PrimitiveValue != value)
                 {
@@ -1842,8 +1839,7 @@ namespace CtgGUI
         {
             get
             {
-                Tuple<string, object, object> tbl = docs["Zalrevel.Response.CTG.UA.Baseline"];
-                return tbl.Item3 as CtgDouble_VM;
+                return docs["Zalrevel.Response.CTG.UA.Baseline"].Item3 as CtgDouble_VM;
             }
         }
 
