@@ -66,6 +66,7 @@ namespace CtgGUI.Ctg
                 ParameterType.READ_WRITE);
             if (regionDoc != null)
             {
+                regionDoc.AddValueListener(RegionChanged);
                 RegionChanged(null, null);
             }
         }

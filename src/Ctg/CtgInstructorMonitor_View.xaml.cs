@@ -106,6 +106,7 @@ namespace CtgGUI.Ctg
             {
                 startPt = null;
             }
+            stopwatch.Reset();
         }
 
         private void ChartClick(Point pt)

@@ -25,6 +25,7 @@ namespace CtgGUI.Ctg
         {
             var window = Window.GetWindow(this);
             // manage X close window
+            window.Closing -= window_Closing;
             window.Closing += window_Closing;
 
             var ctx = DataContext;

@@ -95,6 +95,7 @@ namespace CtgGUI.Ctg {
       if (startPt.HasValue) {
         startPt = null;
       }
+      stopwatch.Reset();
     }
 
     private void ChartClick(Point pt) {
@@ -163,8 +164,7 @@ namespace CtgGUI.Ctg {
       startCtrl = res;
 
       if (latestCtrl == volumeBtn && res != volumeBtn) {
-        pt = this.PointToScreen(pt);
-        volumeBtn.CtgTouchLeave(result, pt);
+        volumeBtn.CtgTouchLeave(result, res == toStartBtn || res == toEndBtn ? pt : this.PointToScreen(pt));
       }
 
       latestCtrl = res;
@@ -208,7 +208,7 @@ namespace CtgGUI.Ctg {
           }
 
           if (startCtrl == volumeBtn) {
-            volumeBtn.CtgTouchLeave(result, pt);
+            volumeBtn.CtgTouchLeave(result, this.PointToScreen(pt));
           }
 
           startCtrl = null;

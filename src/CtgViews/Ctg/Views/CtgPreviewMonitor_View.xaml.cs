@@ -46,6 +46,7 @@ namespace CtgGUI.Ctg {
       if (CtgData != null) {
         this.graph.Grid_SizeChanged(null, null);
         CtgData.RecreateData();
+        CtgData.CtgDisplay.PropertyChanged -= CtgDisplay_PropertyChanged;
         CtgData.CtgDisplay.PropertyChanged += CtgDisplay_PropertyChanged;
       }
     }
@@ -123,6 +124,7 @@ namespace CtgGUI.Ctg {
       if (startPt.HasValue) {
         startPt = null;
       }
+      stopwatch.Reset();
     }
 
     private void ChartClick(Point pt) {

@@ -41,7 +41,8 @@ namespace CtgGUI
                 if (stream == null)
                     return null;
 
-                var bitmap = System.Drawing.Image.FromStream(stream) as System.Drawing.Bitmap;
+                using (stream)
+                using (var bitmap = System.Drawing.Image.FromStream(stream) as System.Drawing.Bitmap)
                 using (var memory = new System.IO.MemoryStream())
                 {
                     bitmap.Save(memory, System.Drawing.Imaging.ImageFormat.Png);
