@@ -514,10 +514,10 @@ namespace CtgGUI.Ctg
                 switch(pair.Key)
                 {
                     case "FhrBaseline":
-                        fhrBaseline.Value = int.Parse(pair.Value, CultureInfo.InvariantCulture);
+                        fhrBaseline.Value = double.Parse(pair.Value, CultureInfo.InvariantCulture);
                         break;
                     case "UaBaseline":
-                        uaBaseline.Value = int.Parse(pair.Value, CultureInfo.InvariantCulture);
+                        uaBaseline.Value = double.Parse(pair.Value, CultureInfo.InvariantCulture);
                         break;
                 }
             }

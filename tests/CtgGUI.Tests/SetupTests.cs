@@ -108,9 +108,9 @@ namespace CtgGUI.Tests
             var live = new CtgSetupLive_VM();
             Assert.Empty(live.GetValues());
 
-            live.SetValues(new Dictionary<string, string> { { "FhrBaseline", "150" }, { "UaBaseline", "20" }, { "Other", "1" } });
+            live.SetValues(new Dictionary<string, string> { { "FhrBaseline", "150" }, { "UaBaseline", "20.5" }, { "Other", "1" } });
 
-            Assert.Equal(new Dictionary<string, string> { { "FhrBaseline", "150" }, { "UaBaseline", "20" } }, live.GetValues());
+            Assert.Equal(new Dictionary<string, string> { { "FhrBaseline", "150" }, { "UaBaseline", "20.5" } }, live.GetValues());
         }
     }
 }

@@ -113,9 +113,9 @@ namespace CtgGUI.Ctg
                         {
                             volume = 0;
                         }
-                        else if (newVolume >= players.Count)
+                        else if (newVolume > players.Count)
                         {
-                            volume = players.Count - 1;
+                            volume = players.Count;
                         }
                         else
                         {

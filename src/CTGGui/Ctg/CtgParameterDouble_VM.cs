@@ -53,7 +53,7 @@ namespace CtgGUI.Ctg
 			}
 			set
 			{
-				if (_value == value) return;
+				if (_value == value && (IsSelected || _value == _defaultValue)) return;
 				_value = value;
 				if (_value != _defaultValue) IsSelected = true;
 				NotifyPropertyChanged("Value");
