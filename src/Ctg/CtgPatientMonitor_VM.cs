@@ -578,7 +578,7 @@ namespace CtgGUI.Ctg
 
             }
 
-            catch (Exception) { }
+            catch (Exception ex) { NetDataLib.ClientWarningManager.get().reportException(ex); }
 
         }
 

@@ -191,12 +191,19 @@ namespace CtgGUI.Tests
         public void WithoutApplyDirectlyTheChoicesWaitForApplySelections()
         {
             using var server = new ServerState();
+            ServerState.Doc("Control.CTG.SimulationPresets").paramValue = "<CtgPatterns><Pattern Id=\"Two contraction phases\">"
+                + "<Phase><Param Id=\"UaInterval\" Value=\"180\" /></Phase><Phase><Param Id=\"UaInterval\" Value=\"120\" /></Phase></Pattern></CtgPatterns>";
             var tachycardia = Lib.FhrPresets.Single(p => p.Id == "Tachycardia");
             Lib.ApplyDirectly = false;
             try
             {
                 Lib.SelectedFhrPreset = tachycardia;
                 Assert.Equal("", (string)ServerState.Doc("Control.CTG.FHR.Pattern").paramValue);
+
+                // The step shown stays at the first phase, and so do the values shown.
+                Lib.SelectedUaPreset = Lib.UaPresets.Single(p => p.Id == "Two contraction phases");
+                ServerState.Doc("Control.CTG.UA.Step").paramValue = 1;
+                Assert.Equal((0, 180), (Lib.UaCurrentStep, ((CtgGUI.Ctg.CtgInt_VM)Lib.UaParams[CtgOptions_VM.INTERVAL_INDEX]).Value));
 
                 Lib.ApplySelections();
                 Assert.Equal(tachycardia.Data, (string)ServerState.Doc("Control.CTG.FHR.Pattern").paramValue);

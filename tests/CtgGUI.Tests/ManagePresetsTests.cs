@@ -48,10 +48,12 @@ namespace CtgGUI.Tests
         }
 
         [Fact]
-        public void PresetXmlThatFailsToParseIsSkipped()
+        public void PresetXmlThatFailsToParseIsSkippedAndReported()
         {
-            var presets = new CtgManagePresets_VM("<CtgPatterns><Pattern", Presets("Server FHR:FhrAcc"), "not xml");
+            CtgManagePresets_VM presets = null;
+            var reported = Reported(() => presets = new CtgManagePresets_VM("<CtgPatterns><Pattern", Presets("Server FHR:FhrAcc"), "not xml"));
 
+            Assert.Equal(2, reported.Split("ClientWarningManager").Length - 1);
             Assert.Equal(new[] { "Server FHR:Server" }, Names(presets.FHR));
             Assert.Empty(presets.Combined.Presets);
         }

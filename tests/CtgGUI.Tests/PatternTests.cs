@@ -19,6 +19,24 @@ namespace CtgGUI.Tests
             return new CtgPattern_VM { XML = "<Pattern Id=\"" + id + "\">" + string.Concat(phases) + "</Pattern>" };
         }
 
+        // What the module reports to the suite's warning manager (traced by its stand-in) while the action runs.
+        internal static string Reported(System.Action action)
+        {
+            var said = new System.IO.StringWriter();
+            var listener = new System.Diagnostics.TextWriterTraceListener(said);
+            System.Diagnostics.Trace.Listeners.Add(listener);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                System.Diagnostics.Trace.Listeners.Remove(listener);
+                listener.Flush();
+            }
+            return said.ToString();
+        }
+
         [Fact]
         public void MultiPhasePatternXmlRoundTrips()
         {

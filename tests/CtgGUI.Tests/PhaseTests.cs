@@ -3,6 +3,7 @@ using System.Linq;
 using CtgGUI.Ctg;
 using Xunit;
 using Zalrevel.ScenarioFileLib;
+using static CtgGUI.Tests.PatternTests;
 
 namespace CtgGUI.Tests
 {
@@ -39,6 +40,12 @@ namespace CtgGUI.Tests
             var written = phase.Obj;
             Assert.Equal((60, 60), (written.MinDuration, written.MaxDuration));
             Assert.Equal(new[] { "0.6", "180", null }, new[] { Value(written, "FhrLateDecel"), Value(written, "UaInterval"), Value(written, "LTVGain") });
+        }
+
+        [Fact]
+        public void AValueThatCannotBeReadIsReported()
+        {
+            Assert.Contains("FormatException", Reported(() => Read(0, 0, "FhrAcc", "fast")));
         }
 
         [Theory]
@@ -117,6 +124,9 @@ namespace CtgGUI.Tests
             phase.FhrAcc.IsSelected = false;
             Assert.Equal("0", Value(phase.Obj, "FhrAcc"));
             Assert.Null(Value(phase.Obj, "IsDelivering"));
+
+            phase.FhrAcc.ValueString = "0.25";
+            Assert.Equal("0.25", Value(phase.Obj, "FhrAcc"));
         }
     }
 }

@@ -87,9 +87,9 @@ namespace CtgGUI.Ctg
                 SetupCurrentFHR();
                 SetupShowEFMEditor();
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
-
+				ClientWarningManager.get().reportException(ex);
 			}
 		}
 
@@ -106,6 +106,7 @@ namespace CtgGUI.Ctg
 
         protected void IPChanged(object sender, EventArgs args)
         {
+            if (data == null) return;
             data.MulticastIP = ipDoc.paramValue;
         }
 
@@ -122,6 +123,7 @@ namespace CtgGUI.Ctg
 
         protected void PortChanged(object sender, EventArgs args)
         {
+            if (data == null) return;
             data.MulticastPort = portDoc.paramValue;
         }
 
@@ -209,6 +211,7 @@ namespace CtgGUI.Ctg
         }
         private void PrepareForNewScenario(object o, PropertyChangedEventArgs args)
         {
+            if (data == null) return;
             //We have to lock the data while reseting it. As setting CTG data to display will not work while cleaning data.
             lock (data)
             {
@@ -367,8 +370,9 @@ namespace CtgGUI.Ctg
                     dlg.Show();
                     _setupDialog = dlg;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    ClientWarningManager.get().reportException(ex);
                 }
             }
         }

@@ -163,9 +163,10 @@ namespace CtgGUI.Ctg
 					AddPattern(pattern, source);
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
 				Console.WriteLine("Failed to load preset");
+				NetDataLib.ClientWarningManager.get().reportException(ex);
 			}
 		}        
 

@@ -588,9 +588,10 @@ namespace CtgGUI.Ctg
 						AddPreset(_individualPresets.UA.Presets, preset);
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
 				Console.WriteLine("Failed to load preset");
+				NetDataLib.ClientWarningManager.get().reportException(ex);
 			}
 		}
 

@@ -1042,7 +1042,7 @@ namespace CtgGUI
         private void UaStepChanged(object sender, EventArgs args)
         {
             UaCurrentStep = ApplyDirectly ? _uaStepDoc.paramValue : 0;
-            UpdateUaParameters(SelectedUaPreset, _uaStepDoc.paramValue);
+            UpdateUaParameters(SelectedUaPreset, UaCurrentStep);
 
         }
 
@@ -1201,9 +1201,10 @@ namespace CtgGUI
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 Console.WriteLine("Failed to load preset");
+                NetDataLib.ClientWarningManager.get().reportException(ex);
                 return;
             }
 

@@ -77,7 +77,7 @@ namespace CtgGUI.Ctg
 					NotifyPropertyChanged(id);
 				}
 			}
-			catch (Exception) { }
+			catch (Exception ex) { NetDataLib.ClientWarningManager.get().reportException(ex); }
 		}
 
 		void AddDouble(string name, double defaultValue, double min, double max, double step, string addTo)
