@@ -222,8 +222,10 @@ namespace CtgGUI.Tests
 
             options.IntervalMinutes = 2;
             options.IntervalSeconds = 75;
+            options.DurationParameter.Value = 75;
 
             Assert.Equal((2, 59, 179), (options.IntervalMinutes, options.IntervalSeconds, options.IntervalParameter.Value));
+            ServerState.WaitFor(() => ServerState.Doc("Response.CTG.UA.Duration").paramValue == 75);
             ServerState.WaitFor(() => ServerState.Doc("Response.CTG.UA.Interval").paramValue == 179);
         }
 

@@ -78,7 +78,7 @@ namespace CtgGUI
 
                 LoadAllPresets();
 
-                FileSystemWatcher watcher = new FileSystemWatcher { Path = Common.Get().GetUserCtgDirectory(), Filter = "CtgPresets.xml" };
+                watcher = new FileSystemWatcher { Path = Common.Get().GetUserCtgDirectory(), Filter = "CtgPresets.xml" };
                 watcher.Changed += new FileSystemEventHandler(LocalPresetFileChanged);
                 watcher.NotifyFilter = NotifyFilters.LastWrite;
                 watcher.EnableRaisingEvents = true;
@@ -113,6 +113,9 @@ namespace CtgGUI
             }
             UpdateUaTonus();
         }
+
+        // Held for the library's lifetime: a watcher nothing holds is collected and stops watching.
+        private FileSystemWatcher watcher;
 
         private void LocalPresetFileChanged(object sender, FileSystemEventArgs e)
         {
@@ -558,18 +561,21 @@ namespace CtgGUI
             {
                 if (e.PropertyName == "Value")
                 {
-                    if (valueDelay != null && valueDelay.IsBusy)
+                    BackgroundWorker valueDelay;
+                    if (valueDelays.TryGetValue(sender, out valueDelay) && valueDelay.IsBusy)
                     {
                         valueDelay.CancelAsync();
                     }
                     valueDelay = new BackgroundWorker { WorkerSupportsCancellation = true };
                     valueDelay.DoWork += DelayHandler;
+                    valueDelays[sender] = valueDelay;
                     valueDelay.RunWorkerAsync(sender);
                 }
             }
         }
 
-        BackgroundWorker valueDelay = new BackgroundWorker();
+        // One delayed write per parameter: a change cancels only the pending write of the same parameter.
+        Dictionary<object, BackgroundWorker> valueDelays = new Dictionary<object, BackgroundWorker>();
 
         private void DelayHandler(object sender, DoWorkEventArgs e)
         {
