@@ -183,6 +183,7 @@ namespace CtgGUI.Ctg
                     return;
                 }
             }
+            SelectedPreset = null;
         }
     }
 
